@@ -20,7 +20,7 @@ namespace UnionMallService
         public const short CATEGORY = 0;
         private System.Timers.Timer timer1;
         UnionMallSync.Process process = new UnionMallSync.Process();
-        string conn = "Server=dbserver.example;Integrated Security=false;Packet Size=32768;Database=eshop;uid=sync_user;password=<PASSWORD>;Connect Timeout=120";
+        string conn = System.Configuration.ConfigurationManager.AppSettings["conn"];
         bool running = false;
         /// <summary>
         /// 必需的设计器变量。
