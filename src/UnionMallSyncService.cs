@@ -21,7 +21,7 @@ namespace UnionMallService
         private System.Timers.Timer timer1;
         UnionMallSync.Process process = new UnionMallSync.Process();
         string conn = System.Configuration.ConfigurationManager.AppSettings["conn"];
-        bool running = false;
+        int running = 0;
         /// <summary>
         /// 必需的设计器变量。
         /// </summary>
@@ -61,26 +61,24 @@ namespace UnionMallService
             try
             {
                 // Elapsed fires on a thread-pool thread every interval even if the previous tick
-                // is still running, so this flag makes a tick skip while Exec is in progress.
-                if (!running)
+                // is still running, so this flag, checked and set in one step before the start
+                // row, makes a tick skip while a run is in progress.
+                if (Interlocked.CompareExchange(ref running, 1, 0) == 0)
                 {                
                     string ServiceObject = System.Configuration.ConfigurationManager.AppSettings["ServiceObject"].ToString();
                     // Each run is logged as starting before Exec is called, so a start row exists
                     // even when Exec then fails.
                     DBClient.NonQuery(string.Format("photoSaveLog  '{0}','{1}'", "begin", SqlText(ServiceObject + " start")), conn);
-                    // The flag is set before Exec so that ticks arriving during a long run are
-                    // skipped.
-                    running = true;
                     process.Exec();
-                    running = false;
+                    running = 0;
                 }
             }
             catch (Exception ex)
             {
                 string ServiceObject = System.Configuration.ConfigurationManager.AppSettings["ServiceObject"].ToString();
-                // The flag is reset here so that an exception from Exec does not block all later
-                // runs.
-                running = false;
+                // The flag is reset here so that an exception from the start row or Exec does not
+                // block all later runs.
+                running = 0;
                 DBClient.NonQuery(string.Format("photoSaveLog  '{0}','{1}'", SqlText(ServiceObject + " err "), SqlText(ex.Message)), conn);
             }
         }

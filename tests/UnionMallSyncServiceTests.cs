@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Xunit;
 
 namespace UnionMallService.Tests
@@ -14,7 +15,7 @@ namespace UnionMallService.Tests
     public class SqlServerStub : IDisposable
     {
         readonly BlockingCollection<string> lines = new BlockingCollection<string>();
-        readonly Process server = Process.Start(new ProcessStartInfo("python3", "-u sqlserver.py")
+        public readonly Process server = Process.Start(new ProcessStartInfo("python3", "-u sqlserver.py")
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
@@ -111,11 +112,16 @@ namespace UnionMallService.Tests
             Photo("photos/target/changed.jpg", "old", old);
             Photo("photos/source/current.jpg", "source", old);
             Photo("photos/target/current.jpg", "target", old);
-            Field("running").SetValue(service, true);
+            Field("running").SetValue(service, 1);
             Call("timer1_Elapsed", null, null);
             Assert.False(File.Exists("photos/target/new.jpg"));
-            Field("running").SetValue(service, false);
-            Call("timer1_Elapsed", null, null);
+            Field("running").SetValue(service, 0);
+            Process.Start("kill", "-STOP " + database.server.Id).WaitForExit();
+            Thread[] ticks = { new Thread(() => Call("timer1_Elapsed", null, null)), new Thread(() => Call("timer1_Elapsed", null, null)) };
+            Array.ForEach(ticks, tick => tick.Start());
+            Thread.Sleep(1000);
+            Process.Start("kill", "-CONT " + database.server.Id).WaitForExit();
+            Array.ForEach(ticks, tick => tick.Join());
             Assert.Equal(new[] { "begin", "UnionMallSync start" }, database.Row());
             Assert.Null(database.Row(500));
             Assert.Equal("new", File.ReadAllText("photos/target/new.jpg"));
